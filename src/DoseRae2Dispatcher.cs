@@ -31,6 +31,7 @@ namespace rae2_reader {
         }
 
         public DoseRae2Dispatcher(RecvDispatcherEventDelegate sendEventDelegate) {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             doseRae2 = new DoseRae2Communicator();
             cq = new CommandQueue(sendEventDelegate);
             SendEvent = sendEventDelegate;
@@ -80,7 +81,6 @@ namespace rae2_reader {
                                     System.Diagnostics.Process p = new System.Diagnostics.Process();
                                     p.StartInfo.FileName = autoModeProcessString;
                                     //ファイル名の引数を渡します
-                                    path = path.Replace("\\", "\\\\");
                                     path = path.Replace("\"", "\\\"");
                                     p.StartInfo.Arguments = "\"" + path + "\"";
                                     try {

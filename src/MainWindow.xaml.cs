@@ -44,8 +44,8 @@ namespace rae2_reader {
         /// the finalizer.
         /// </summary>
         public MainWindow() {
-            InitializeComponent();
             PortList = new List<string>();
+            InitializeComponent();
             // Selects the first port only when at least one exists, so SelectedItem can stay null.
             if (UpdatePortList() > 0) {
                 comboBox1.SelectedIndex = 0;
