@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
@@ -60,13 +59,14 @@ namespace rae2_reader.Tests {
 
         /// <summary>Skips events up to the next one of this type and returns its argument.</summary>
         object Next(EventType type, int seconds = 30) {
-            var deadline = DateTime.Now.AddSeconds(seconds);
-            while (events.TryTake(out var e, deadline - DateTime.Now > TimeSpan.Zero ? deadline - DateTime.Now : TimeSpan.Zero)) {
-                if (e.type == type) {
-                    return e.arg;
+            using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(seconds))) {
+                while (true) {
+                    var e = events.Take(timeout.Token);
+                    if (e.type == type) {
+                        return e.arg;
+                    }
                 }
             }
-            throw new TimeoutException(type.ToString());
         }
 
         void Connect() {
