@@ -112,8 +112,7 @@ namespace rae2_reader.Tests {
             Next(EventType.UNLOCKBUTTON);
 
             string csv = Assert.Single(CsvFiles());
-            Assert.EndsWith(".csv", csv);
-            Assert.Contains("rae2_", csv);
+            Assert.Matches(@"logs\\rae2_\d{14}\.csv$", csv);
             Assert.Equal(Lines(first, 60, firstReadings).Concat(Lines(second, 10, secondReadings)),
                          File.ReadAllLines(csv, Encoding.GetEncoding("Shift_JIS")));
         }
