@@ -64,6 +64,7 @@ namespace rae2_reader {
                             PortClose();
                             break;
                     }
+                    cq.EndProcessing();
                     if (cq.QueueIsEmptyAndNotAutoMode()) {
                         SendEvent(DoseRae2Dispatcher.EventType.UNLOCKBUTTON, null);
                     }
@@ -340,8 +341,14 @@ namespace rae2_reader {
                     if (queueList.Count == 0) {
                         return null;
                     } else {
+                        processing = true;
                         return queueList.Dequeue();
                     }
+                }
+            }
+            public void EndProcessing() {
+                lock (queueLock) {
+                    processing = false;
                 }
             }
             public void SetAutoMode(bool value) {

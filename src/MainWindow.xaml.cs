@@ -265,8 +265,10 @@ namespace rae2_reader {
         public string OutputWindowBuffer {
             get {
                 string ret = "";
-                foreach (string message in outputWindowBuffer) {
-                    ret = ret + message;
+                lock (messageLock) {
+                    foreach (string message in outputWindowBuffer) {
+                        ret = ret + message;
+                    }
                 }
                 return ret;
             }
@@ -295,7 +297,7 @@ namespace rae2_reader {
             Window sendWindow = (Window)sender;
             // 203 is the height taken by the controls above and below the log; at 489 the log area
             // gets 286, matching the XAML.
-            double height = window1.Height;
+            double height = e.NewSize.Height;
             height = height - 203;
             LogGrid.Height = height;
         }

@@ -119,11 +119,16 @@ namespace rae2_reader.Tests {
 
         [Fact]
         public void ClearLogEmptiesTheDeviceLog() {
-            device.AddRecord(new DateTime(2026, 5, 6, 7, 8, 9), 60, 1, 2, 3);
+            var time = new DateTime(2026, 5, 6, 7, 8, 9);
+            uint[] readings = Enumerable.Range(1, 300).Select(i => (uint)i).ToArray();
+            device.AddRecord(time, 60, readings);
             Connect();
 
+            // Clear Log right after Save Log waits until the save has written every reading.
+            dispatcher.AllLogSaveAsync();
             dispatcher.CommandClearLogSync();
 
+            Assert.Equal(Lines(time, 60, readings), File.ReadAllLines(Assert.Single(CsvFiles()), Encoding.GetEncoding("Shift_JIS")));
             Assert.Contains("デバイスのログをクリアしました", logLines);
             Assert.Empty(dispatcher.CommandGetAllDataSync());
         }
