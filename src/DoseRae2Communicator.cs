@@ -63,8 +63,7 @@ namespace rae2_reader
                     // the frame is handled; the buffer keeps the frame until Clear is called.
                     if( analyzeBuffer.Count == size )
                     {
-                        var rtn = new List<byte>( analyzeBuffer );
-                        return rtn;
+                        return new List<byte>( analyzeBuffer );
                     }
 
                     return null;
@@ -246,9 +245,7 @@ namespace rae2_reader
             bool retry = true;
         
             // タイムアウトを10秒にする
-            DateTime timedat = DateTime.Now;
-            DateTime timeout = new DateTime(timedat.Ticks);
-            timeout = timeout.AddSeconds( 10 );
+            DateTime timeout = DateTime.Now.AddSeconds( 10 );
 
             byte ackid = 0x00;
             // 受け取りコマンドを計算
@@ -290,11 +287,6 @@ namespace rae2_reader
 
                 //  負荷軽減
                 System.Threading.Thread.Sleep(1);
-            }
-
-            if( recvPacket == null )
-            {
-                return null;
             }
 
             return recvPacket;
@@ -622,7 +614,7 @@ namespace rae2_reader
                 // The first reading is stamped one interval after the record time, not at it; e.g.
                 // with a 60-second interval and record time 10:00:00, readings get 10:01:00,
                 // 10:02:00 and so on.
-                DateTime logdate = new DateTime( record.Ticks );
+                DateTime logdate = record;
 
                 //	過去分の生データ取得、保存
                 for( int i=0 ; i<nplus_count ; i ++ )

@@ -7,7 +7,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 
 
-using System.Reflection;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 
@@ -69,7 +68,7 @@ namespace rae2_reader {
                         SendEvent(DoseRae2Dispatcher.EventType.UNLOCKBUTTON, null);
                     }
                 }
-                DateTime now = new DateTime(DateTime.Now.Ticks);
+                DateTime now = DateTime.Now;
                 if (cq.AutoMode()) {
                     // Fires at most once per clock minute; lastTime keeps the same minute from
                     // triggering again on the next pass.
@@ -137,9 +136,7 @@ namespace rae2_reader {
             if (logData == null) {
                 return null;
             }
-            Assembly myAssembly = System.Reflection.Assembly.GetEntryAssembly();
-            string myPath =  myAssembly.Location;
-            DateTime now = new DateTime(DateTime.Now.Ticks);
+            DateTime now = DateTime.Now;
             // One file per second, named from local time under logs in the current directory; the
             // writer appends if the name already exists.
             string fileName = String.Format("logs\\rae2_{0:d4}{1:d2}{2:d2}{3:d2}{4:d2}{5:d2}.csv", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
@@ -258,7 +255,7 @@ namespace rae2_reader {
                     return;
                 }
                 bool detectedNextTime = false;
-                DateTime now = new DateTime(DateTime.Now.Ticks);
+                DateTime now = DateTime.Now;
                 int hour = now.Hour;
                 int min = now.Minute;
                 for (int i = 0; i < 24 * 60; i++) {

@@ -294,7 +294,6 @@ namespace rae2_reader {
         }
 
         private void Window_SizeChanged(object sender, SizeChangedEventArgs e) {
-            Window sendWindow = (Window)sender;
             // 203 is the height taken by the controls above and below the log; at 489 the log area
             // gets 286, matching the XAML.
             double height = e.NewSize.Height;
