@@ -20,10 +20,8 @@ namespace rae2_reader {
             set {
                 if (value == null) {
                     contents = value;
-                } else if (value != null){
-                    contents = (byte[])value.Clone();
                 } else {
-                    throw new Exception();
+                    contents = (byte[])value.Clone();
                 }
             }
         }
@@ -88,7 +86,7 @@ namespace rae2_reader {
             }
             ret.Target = buffer[ptr++];
             int length = buffer[ptr++];
-            // The length byte counts everything after itself except the end byte and... it must
+            // The length byte counts every byte after itself through the end byte, so it must
             // equal total minus 3; a 10-byte frame carries length 7 and no payload.
             if (length + 3 != buffer.Length) {
                 errorCode = -4;
